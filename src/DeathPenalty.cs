@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
 
@@ -47,8 +48,8 @@ namespace WeenieHutJrDifficultyManager
             }
 
             // WeenieHutJr: decide item by item, bury the rest.
-            var forGrave = new System.Collections.Generic.List<ItemDrop.ItemData>();
-            var keptBy   = new System.Collections.Generic.Dictionary<string, int>();
+            var forGrave = new List<ItemDrop.ItemData>();
+            var keptBy   = new Dictionary<string, int>();
             int keptCount = 0;
             foreach (ItemDrop.ItemData item in inventory.GetAllItems())
             {
@@ -115,7 +116,7 @@ namespace WeenieHutJrDifficultyManager
         }
 
         // Moves the items already chosen for the grave into the grave's inventory.
-        private static void MoveToGrave(Inventory grave, Inventory from, System.Collections.Generic.List<ItemDrop.ItemData> items)
+        private static void MoveToGrave(Inventory grave, Inventory from, List<ItemDrop.ItemData> items)
         {
             grave.m_inventory.Clear();
             grave.m_width = from.m_width;
@@ -129,14 +130,14 @@ namespace WeenieHutJrDifficultyManager
             grave.Changed(false, false);
         }
 
-        private static string Describe(System.Collections.Generic.Dictionary<string, int> counts)
+        private static string Describe(Dictionary<string, int> counts)
         {
             if (counts.Count == 0)
             {
                 return "none";
             }
-            var parts = new System.Collections.Generic.List<string>();
-            foreach (System.Collections.Generic.KeyValuePair<string, int> pair in counts)
+            var parts = new List<string>();
+            foreach (KeyValuePair<string, int> pair in counts)
             {
                 parts.Add(pair.Key + " " + pair.Value);
             }
