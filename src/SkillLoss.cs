@@ -106,19 +106,19 @@ namespace WeenieHutJrDifficultyManager
             float deathLowerFactor = skills.m_DeathLowerFactor * Game.m_skillReductionRate;
             var lowered = new List<string>();
             var kept = new List<string>();
-            foreach (KeyValuePair<Skills.SkillType, Skills.Skill> item in skills.m_skillData)
+            foreach (KeyValuePair<Skills.SkillType, Skills.Skill> pair in skills.m_skillData)
             {
-                Skills.Skill skill = item.Value;
-                if (Lowers(item.Key))
+                Skills.Skill skill = pair.Value;
+                if (Lowers(pair.Key))
                 {
                     float before = skill.m_level;
                     skill.m_level -= skill.m_level * deathLowerFactor;
                     skill.m_accumulator = 0.0f;
-                    lowered.Add($"{item.Key} {before:0.#}>{skill.m_level:0.#}");
+                    lowered.Add($"{pair.Key} {before:0.#}>{skill.m_level:0.#}");
                 }
                 else
                 {
-                    kept.Add(item.Key.ToString());
+                    kept.Add(pair.Key.ToString());
                 }
             }
             if (lowered.Count > 0)
